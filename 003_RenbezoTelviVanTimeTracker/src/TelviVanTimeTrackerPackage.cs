@@ -241,6 +241,9 @@ namespace Renbezo.TelviVanTimeTracker
                 return null;
             }
 
+            // A restored session is timed under this file, so stopping it deletes the file.
+            this.tempFileName = mostRecentFile;
+
             // The session file holds three '|'-separated fields: start time as DateTime.ToBinary
             // text, project name, service name. Indexing assumes all three are present; a file
             // with fewer fields throws IndexOutOfRangeException here.
@@ -334,9 +337,9 @@ namespace Renbezo.TelviVanTimeTracker
                 return;
             }
 
-            bool upload = false;
-            // When annotations are suppressed, upload stays false and the method returns below
-            // without uploading or calling ResetTiming.
+            // With annotations suppressed, the segment is uploaded with an empty annotation and no
+            // dialog.
+            bool upload = options.SuppressAnnotation;
             if (!options.SuppressAnnotation)
             {
                 // The annotation dialog is WPF UI, so it is shown through the shell's UI-thread
