@@ -75,7 +75,7 @@ namespace JSON
                 //if the open chars don't match the close ones, we got an error
                 if (data.StartsWith("{") && !data.EndsWith("}"))
                 {
-                    throw new MalformedJSONException("The closing object delimiter (}}) is missing", data);
+                    throw new MalformedJSONException("The closing object delimiter (}) is missing", data);
                 }
                 if (data.StartsWith("[") && !data.EndsWith("]"))
                 {
@@ -499,7 +499,7 @@ namespace JSON
             }
 
             // A stream holding only whitespace counts as having no data.
-            if (reader.EndOfStream)
+            if (first == '\0' || Char.IsWhiteSpace(first))
             {
                 throw new MalformedJSONException("No data in stream", string.Empty);
             }
