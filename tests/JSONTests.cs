@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using JSON;
 using Xunit;
@@ -80,8 +79,7 @@ namespace TelviVanTimeTracker.Tests
             Assert.Null(list[3]);
             Assert.Null(list[-1]);
             Assert.Null(item[0]);
-            Assert.Equal(new object[] { "Ann", JSONObjectType.Array, JSONObjectType.Null },
-                item.AsCollection().Select(i => i.ObjectType == JSONObjectType.String ? i.Value : i.ObjectType));
+            Assert.Equal(new[] { item["name"], list, item["none"] }, item.AsCollection());
             var byPosition = list.AsDictionary();
             Assert.Equal(new[] { "0", "1", "2" }, byPosition.Keys);
             Assert.Same(list[2], byPosition["2"]);
