@@ -309,7 +309,8 @@ namespace TelvivanServer
         private static bool TryFind<T>(Dictionary<uint, T> objects, string id, out T value)
         {
             value = default(T);
-            return string.IsNullOrEmpty(id) || (ParseId(id).HasValue && objects.TryGetValue(ParseId(id).Value, out value));
+            var parsed = ParseId(id);
+            return string.IsNullOrEmpty(id) || (parsed.HasValue && objects.TryGetValue(parsed.Value, out value));
         }
 
         private static uint? ParseId(string id)
