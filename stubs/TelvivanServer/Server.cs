@@ -242,9 +242,9 @@ namespace TelvivanServer
             return new JObject(new JProperty("html", "<table>\n" + string.Join("\n", rows) + "\n</table>"));
         }
 
-        private JToken Add(Dictionary<uint, string> objects, string name)
+        private JToken Add<T>(Dictionary<uint, T> objects, T value)
         {
-            objects[++this.lastId] = name;
+            objects[++this.lastId] = value;
             return new JObject(new JProperty("id", this.lastId));
         }
 
@@ -256,8 +256,7 @@ namespace TelvivanServer
                 return null;
             }
 
-            this.projects[++this.lastId] = new Project { CustomerId = customerId, Name = (string)project["name"] };
-            return new JObject(new JProperty("id", this.lastId));
+            return this.Add(this.projects, new Project { CustomerId = customerId, Name = (string)project["name"] });
         }
 
         private JToken DeleteRow(JToken row)
