@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ObviDor;
@@ -80,6 +81,7 @@ namespace TelviVanTimeTracker.Tests
             var projectId = api.Projects.Single(p => p.Value == "Shop").Key;
             var otherProjectId = api.Projects.Single(p => p.Value == "Other shop").Key;
             var serviceId = api.Services.Single(s => s.Value == "Coding").Key;
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
             var start = new DateTime(2026, 3, 2, 9, 15, 0);
             var day = start.Date;
 

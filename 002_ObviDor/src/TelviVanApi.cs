@@ -528,7 +528,7 @@ namespace ObviDor
         {
             Regex timeSpanRegex = new Regex(@"(?<startHour>[0-9]{2}):(?<startMinute>[0-9]{2})\s*-\s*(?<endHour>[0-9]{2}):(?<endMinute>[0-9]{2})");
 
-            var day = DateTime.Parse(entryMatch.Groups["date"].Value);
+            var day = DateTime.ParseExact(entryMatch.Groups["date"].Value, "d.M.yyyy", CultureInfo.InvariantCulture);
 
             var customer = entryMatch.Groups["customer"].Value;
             var project = entryMatch.Groups["project"].Value;

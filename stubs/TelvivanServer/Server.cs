@@ -236,7 +236,7 @@ namespace TelvivanServer
                     var duration = e.End >= e.Start ? e.End - e.Start : e.End - e.Start + TimeSpan.FromDays(1);
                     return string.Format(
                         CultureInfo.InvariantCulture,
-                        "<tr class=\"content\"><td class=\"date\"><a href=\"#\">{0:yyyy-MM-dd}</a></td><td class=\"customer\"><a href=\"#\">{1}</a></td><td class=\"project\"><a href=\"#\">{2}</a></td><td class=\"service\"><a href=\"#\">{3}</a></td><td class=\"user\">{4}</td><td class=\"note\">{5}</td><td class=\"time\">{6:hh\\:mm} - {7:hh\\:mm}</td><td class=\"duration\">{8}:{9:00}</td></tr>",
+                        "<tr class=\"content\"><td class=\"date\"><a href=\"#\">{0:dd.MM.yyyy}</a></td><td class=\"customer\"><a href=\"#\">{1}</a></td><td class=\"project\"><a href=\"#\">{2}</a></td><td class=\"service\"><a href=\"#\">{3}</a></td><td class=\"user\">{4}</td><td class=\"note\">{5}</td><td class=\"time\">{6:hh\\:mm} - {7:hh\\:mm}</td><td class=\"duration\">{8}:{9:00}</td></tr>",
                         e.Date, e.Customer, e.Project, e.Service, this.user, e.Note.Replace("\n", "<br />"), e.Start, e.End, (int)duration.TotalHours, duration.Minutes);
                 });
             return new JObject(new JProperty("html", "<table>\n" + string.Join("\n", rows) + "\n</table>"));
