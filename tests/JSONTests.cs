@@ -30,6 +30,7 @@ namespace TelviVanTimeTracker.Tests
         {
             var item = JSONParser.ParseJSONString(
                 "{ \"text\": \"a\\\"b\\nc\\\\d\\/e\\u0041\", \"list\": [-1.5e2, {\"flags\": [true, false, null]}] }");
+            var paths = JSONParser.ParseJSONString(@"{ ""C:\\"": [""C:\\new\n"", ""C:\\dir\\"", ""a[b{""] }");
 
             Assert.Equal(JSONObjectType.Object, item.ObjectType);
             Assert.Equal("a\"b\nc\\d/eA", item["text"].Value);
@@ -37,6 +38,9 @@ namespace TelviVanTimeTracker.Tests
             Assert.Equal(true, item["list"][1]["flags"][0].Value);
             Assert.Equal(false, item["list"][1]["flags"][1].Value);
             Assert.Equal(JSONObjectType.Null, item["list"][1]["flags"][2].ObjectType);
+            Assert.Equal("C:\\new\n", paths[@"C:\"][0].Value);
+            Assert.Equal(@"C:\dir\", paths[@"C:\"][1].Value);
+            Assert.Equal("a[b{", paths[@"C:\"][2].Value);
         }
 
         [Fact]
@@ -45,6 +49,10 @@ namespace TelviVanTimeTracker.Tests
             AssertDocument(ParseStream(Encoding.UTF8.GetBytes(Document), JSONParser.StreamEncoding.UTF8));
             AssertDocument(ParseStream(Encoding.UTF32.GetBytes(Document), JSONParser.StreamEncoding.UTF32));
             AssertDocument(ParseStream(Encoding.ASCII.GetBytes("#!@" + Document), JSONParser.StreamEncoding.ANSI, 3));
+            Assert.Equal("Café", ParseStream(Encoding.Default.GetBytes("\"Café\""), JSONParser.StreamEncoding.ANSI).Value);
+            var paths = ParseStream(Encoding.UTF8.GetBytes(@"{""C:\\"": [""C:\\dir\\"", 1]}"), JSONParser.StreamEncoding.UTF8);
+            Assert.Equal(@"C:\dir\", paths[@"C:\"][0].Value);
+            Assert.Equal(1.0, paths[@"C:\"][1].Value);
             // A value whose one char ends the stream is data too.
             Assert.Equal(7.0, ParseStream(Encoding.UTF8.GetBytes(" 7"), JSONParser.StreamEncoding.UTF8).Value);
         }
@@ -54,6 +62,7 @@ namespace TelviVanTimeTracker.Tests
         {
             var item = new JSONItem(
                 new KeyValuePair<string, JSONItem>("text", new JSONItem("say \"hi\"\\\n<b>")),
+                new KeyValuePair<string, JSONItem>("key \"q\"", new JSONItem(3)),
                 new KeyValuePair<string, JSONItem>("number", new JSONItem(-2.5)),
                 new KeyValuePair<string, JSONItem>("flag", new JSONItem(true)),
                 new KeyValuePair<string, JSONItem>("nothing", new JSONItem()),
@@ -62,6 +71,7 @@ namespace TelviVanTimeTracker.Tests
             var parsed = JSONParser.ParseJSONString(item.ToString());
 
             Assert.Equal("say \"hi\"\\\n<b>", parsed["text"].Value);
+            Assert.Equal(3.0, parsed["key \"q\""].Value);
             Assert.Equal(-2.5, parsed["number"].Value);
             Assert.Equal(true, parsed["flag"].Value);
             Assert.Equal(JSONObjectType.Null, parsed["nothing"].ObjectType);
@@ -83,6 +93,7 @@ namespace TelviVanTimeTracker.Tests
             var byPosition = list.AsDictionary();
             Assert.Equal(new[] { "0", "1", "2" }, byPosition.Keys);
             Assert.Same(list[2], byPosition["2"]);
+            Assert.Equal(new[] { "0", "1" }, new JSONItem(list, list).AsDictionary().Keys);
             Assert.Throws<NotSupportedException>(() => item["name"].AsCollection());
         }
 

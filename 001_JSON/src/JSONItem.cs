@@ -175,9 +175,9 @@ namespace JSON
 
                 case JSONObjectType.Array:
                     var arr = (JSONItem[])_value;
-                    // Keys are array positions as text; IndexOf finds the first equal item, so the
-                    // same instance appearing twice gives a duplicate key and ToDictionary throws.
-                    return arr.ToDictionary(item => Array.IndexOf(arr, item).ToString(), item => item);
+                    // Keys are array positions as text, so the same instance at two positions
+                    // gets both.
+                    return Enumerable.Range(0, arr.Length).ToDictionary(index => index.ToString(), index => arr[index]);
 
                 default:
                     throw new NotSupportedException();
@@ -192,7 +192,7 @@ namespace JSON
                     return String.Format("[ {0} ]", String.Join(", ", ((JSONItem[])_value).Select(json => json.ToString()).ToArray()));
 
                 case JSONObjectType.Object:
-                    return String.Format("{{ {0} }}", String.Join(", ", ((Dictionary<string, JSONItem>)_value).Select(pair => String.Format("\"{0}\" : {1}", pair.Key, pair.Value)).ToArray()));
+                    return String.Format("{{ {0} }}", String.Join(", ", ((Dictionary<string, JSONItem>)_value).Select(pair => String.Format("\"{0}\" : {1}", HttpUtility.JavaScriptStringEncode(pair.Key), pair.Value)).ToArray()));
 
                 case JSONObjectType.Boolean:
                     return ((Boolean)_value).ToString().ToLower();

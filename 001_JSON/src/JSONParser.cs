@@ -93,18 +93,17 @@ namespace JSON
                     //until it is resolved
                     switch (ch)
                     {
-                        // Opening brackets and quotes inside a string are still pushed here, so a
-                        // string holding an unmatched bracket keeps the tracker non-empty and
-                        // later raises an error.
+                        // Brackets inside a string are part of its text and are not pushed.
                         case '[':
                         case '{':
                         case '"':
-                            if (ch == '[')
+                            var inString = (tracker.Count > 0) && (tracker.Peek() == '"');
+                            if ((ch == '[') && !inString)
                             {
                                 tracker.Push(']');
                             }
 
-                            if (ch == '{')
+                            if ((ch == '{') && !inString)
                             {
                                 tracker.Push('}');
                             }
@@ -116,7 +115,7 @@ namespace JSON
                                 {
                                     tracker.Push('"');
                                 }
-                                else if (line[line.Length - 1] != '\\')
+                                else if (!IsEscaped(line, line.Length))
                                 {
                                     // The top entry being a quote means we are inside a string and
                                     // this unescaped quote closes it; otherwise it opens a new
@@ -158,7 +157,7 @@ namespace JSON
                             if ((ch == ']') || (ch == '}'))
                             {
                                 //close all the opened brackets
-                                if (tracker.Peek() == ch)
+                                if ((tracker.Count > 0) && (tracker.Peek() == ch))
                                 {
                                     tracker.Pop();
                                 }
@@ -285,44 +284,49 @@ namespace JSON
                 stringValue = stringValue.Replace(unicodeMatch.Value, Convert.ToChar(int.Parse(hex, NumberStyles.HexNumber)).ToString(CultureInfo.InvariantCulture));
             }
 
-            // Matches are collected once; each case then replaces every occurrence of that escape
-            // in the whole string.
-            var quotedStringMatches = Regex.Matches(stringValue, @"\\.", options);
-            foreach (Match match in quotedStringMatches.Cast<Match>())
+            // Each escape is replaced where it stands, in one pass from the left, so the backslash
+            // that an escaped backslash leaves is not read as the start of another escape.
+            return Regex.Replace(stringValue, @"\\.", match =>
             {
                 switch (match.Value)
                 {
                     case @"\""":
-                        stringValue = Regex.Replace(stringValue, "\\\\\"", "\"", options);
-                        break;
+                        return "\"";
                     case @"\/":
-                        stringValue = Regex.Replace(stringValue, "\\\\/", "/", options);
-                        break;
+                        return "/";
                     case @"\\":
-                        stringValue = Regex.Replace(stringValue, @"\\\\", @"\", options);
-                        break;
+                        return @"\";
                     case @"\b":
-                        stringValue = Regex.Replace(stringValue, @"\\b", "\b", options);
-                        break;
+                        return "\b";
                     case @"\f":
-                        stringValue = Regex.Replace(stringValue, @"\\f", "\f", options);
-                        break;
+                        return "\f";
                     case @"\n":
-                        stringValue = Regex.Replace(stringValue, @"\\n", "\n", options);
-                        break;
+                        return "\n";
                     case @"\r":
-                        stringValue = Regex.Replace(stringValue, @"\\r", "\r", options);
-                        break;
+                        return "\r";
                     case @"\t":
-                        stringValue = Regex.Replace(stringValue, @"\\t", "\t", options);
-                        break;
+                        return "\t";
                     default:
                         // Any other escaped char, such as \x, is rejected with only the two-char
                         // sequence as the chunk.
                         throw new MalformedJSONException("Unrecognized escape sequence", match.Value);
                 }
+            }, options);
+        }
+
+        /// <summary>
+        /// Tells whether the char at the index is escaped, that is whether an odd run of
+        /// backslashes stands right before it: the quote in \" is, the one in \\" is not.
+        /// </summary>
+        private static bool IsEscaped(StringBuilder text, int index)
+        {
+            var backslashes = 0;
+            while ((index - backslashes > 0) && (text[index - backslashes - 1] == '\\'))
+            {
+                backslashes++;
             }
-            return stringValue;
+
+            return backslashes % 2 == 1;
         }
 
         /// <summary>
@@ -351,7 +355,7 @@ namespace JSON
             foreach (var ch in line)
             {
                 //if the current quote isn't an escaping one, but a border: inc the counter, else skip it
-                if (ch != '"' || ((ch == '"') && (sb.Length > 0) && (sb[sb.Length - 1] == '\\')))
+                if (ch != '"' || ((ch == '"') && IsEscaped(sb, sb.Length)))
                 {
                     sb.Append(ch);
                 }
@@ -428,7 +432,7 @@ namespace JSON
             switch (encoding)
             {
                 case StreamEncoding.ANSI:
-                    en = Encoding.ASCII;
+                    en = Encoding.Default;
                     break;
                 case StreamEncoding.UTF8:
                     en = Encoding.UTF8;
@@ -670,7 +674,7 @@ namespace JSON
                 sb.Append(c);
 
                 //find the closing quotes
-                if ((c == '"') && (sb[sb.Length - 2] != '\\'))
+                if ((c == '"') && !IsEscaped(sb, sb.Length - 1))
                 {
                     return ParseJSONString(sb.ToString());
                 }
@@ -786,7 +790,7 @@ namespace JSON
                 if (flag < 2)
                 {
                     //the first and the last quotes should be escaped
-                    if (c != '"' || ((c == '"') && (key.Length > 0) && (key[key.Length - 1] == '\\')))
+                    if (c != '"' || ((c == '"') && IsEscaped(key, key.Length)))
                     {
                         //only concat the non white space strings in the key
                         if (Char.IsWhiteSpace(c))
