@@ -178,14 +178,14 @@ namespace Renbezo.TelviVanTimeTracker
                 var result = MessageBox.Show("Timing is in progress. Closing the IDE will cause the timing to stop. Do you want to upload this time segment before exiting?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
                 {
-                    // QueryClose is synchronous, so the upload is run on a pool thread and waited
-                    // for before the IDE is allowed to close.
-                    Task.Run(async () => await this.StopTiming()).Wait();
+                    // QueryClose is synchronous, so the upload is run through the joinable task
+                    // factory, which waits for it while the UI thread stays free for the
+                    // annotation dialog.
+                    ThreadHelper.JoinableTaskFactory.Run(() => this.StopTiming());
                 }
             }
-            // The timer is disposed here as well as in Dispose; canClose is always true, so
-            // closing is never blocked.
-            this.uiTimer.Dispose();
+            // canClose is always true, so closing is never blocked; another component can still
+            // cancel it, so the timer is left to Dispose.
             canClose = true;
             return VSConstants.S_OK;
         }
@@ -343,7 +343,7 @@ namespace Renbezo.TelviVanTimeTracker
             if (!options.SuppressAnnotation)
             {
                 // The annotation dialog is WPF UI, so it is shown through the shell's UI-thread
-                // invoker; StopTiming can run on a pool thread from QueryClose.
+                // invoker.
                 ThreadHelper.Generic.Invoke(() =>
                 {
                     var annotationWindow = new AnnotationWindow();
@@ -639,11 +639,13 @@ namespace Renbezo.TelviVanTimeTracker
             {
                 return;
             }
-            if (this.timingStart == null)
+            // Read once, as ResetTiming can clear it on the UI thread meanwhile.
+            var start = this.timingStart;
+            if (start == null)
             {
                 return;
             }
-            var difference = DateTime.Now.Subtract(this.timingStart.Value);
+            var difference = DateTime.Now.Subtract(start.Value);
             // Format "hh\:mm\:ss" drops whole days, so 25 hours elapsed is shown as 01:00:00.
             this.toggleTimingCommand.Text = difference.ToString("hh\\:mm\\:ss");
         }
@@ -681,6 +683,8 @@ namespace Renbezo.TelviVanTimeTracker
                     var proceed = MessageBox.Show($"The service '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
                     if (proceed != MessageBoxResult.Yes)
                     {
+                        // Declined, so the unknown name is not used for timing.
+                        this.selectedService = string.Empty;
                         return;
                     }
                     await this.CreateNewService(inValue);
@@ -751,6 +755,8 @@ namespace Renbezo.TelviVanTimeTracker
                     var proceed = MessageBox.Show($"The project '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
                     if (proceed != MessageBoxResult.Yes)
                     {
+                        // Declined, so the unknown name is not used for timing.
+                        this.selectedProject = string.Empty;
                         return;
                     }
                     await this.CreateNewProject(inValue);
@@ -823,6 +829,7 @@ namespace Renbezo.TelviVanTimeTracker
 
             if (result != true)
             {
+                this.selectedProject = string.Empty;
                 return;
             }
             

@@ -213,10 +213,9 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
         Results = await apiInstance.GetTimeEntries(startingDate, endDate, CustomerId, ProjectId, ServiceId);
 
         TimeSpan totalDuration = TimeSpan.FromTicks(Results.Sum(r => r.Duration.Ticks));
-        // Whole hours from total minutes, e.g. 125.5 minutes gives 2 hours and 5.5 minutes, shown
-        // as "2:5.5" because fractional minutes are not truncated.
+        // Whole hours and minutes from total minutes, e.g. 125.5 minutes is shown as "2:05".
         int      hours         = (int)totalDuration.TotalMinutes / 60;
-        double   minutes       = totalDuration.TotalMinutes % 60;
+        int      minutes       = (int)totalDuration.TotalMinutes % 60;
         TotalTime              = String.Format("{0}:{1}", hours, minutes.ToString(CultureInfo.InvariantCulture).PadLeft(2, '0'));
       }
     }
@@ -261,13 +260,15 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
       rawCsvText.AppendLine("Date,Customer,Project,Service,User,Annotation,Time,Duration");
       var culture = CultureInfo.InvariantCulture;
 
-      // Uses the last search results; before any search this is null and throws.
-      foreach (var timeEntry in results)
+      // Uses the last search results; before any search there are none and only the header is
+      // written.
+      foreach (var timeEntry in results ?? Enumerable.Empty<TimeEntry>())
       {
-        // Only the annotation is quoted, with line breaks and <br /> tags replaced by "; " so each
-        // entry stays on one line. Other fields are written unquoted.
-        rawCsvText.AppendLine($"{timeEntry.Date.ToString("d", culture)},{timeEntry.Customer},{timeEntry.Project},{timeEntry.Service},{timeEntry.User}," +
-                              $"\"{Regex.Replace(timeEntry.Annotation, @"(<br\s+/>|\n|\r)", "; ")}\",{timeEntry.StartTime.ToShortTimeString() + " - " + timeEntry.EndTime.ToShortTimeString()}," +
+        // The names and the annotation are quoted with their quotes doubled, and the annotation's
+        // line breaks and <br /> tags are replaced by "; ", so each entry stays one line of eight
+        // fields.
+        rawCsvText.AppendLine($"{timeEntry.Date.ToString("d", culture)},{CsvField(timeEntry.Customer)},{CsvField(timeEntry.Project)},{CsvField(timeEntry.Service)},{CsvField(timeEntry.User)}," +
+                              $"{CsvField(Regex.Replace(timeEntry.Annotation, @"(<br\s+/>|\n|\r)", "; "))},{timeEntry.StartTime.ToShortTimeString() + " - " + timeEntry.EndTime.ToShortTimeString()}," +
                               $"{timeEntry.Duration}");
       }
 
@@ -276,6 +277,14 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
       {
         writer.Write(rawCsvText.ToString());
       }
+    }
+
+    /// <summary>
+    /// The text as one quoted CSV field, its quotes doubled.
+    /// </summary>
+    private static string CsvField(string text)
+    {
+      return "\"" + text.Replace("\"", "\"\"") + "\"";
     }
   }
 }
