@@ -120,7 +120,7 @@ namespace JSON
                                     // The top entry being a quote means we are inside a string and
                                     // this unescaped quote closes it; otherwise it opens a new
                                     // one.
-                                    if ((tracker.Count > 0) && (tracker.Peek() == '"'))
+                                    if (inString)
                                     {
                                         tracker.Pop();
                                     }
