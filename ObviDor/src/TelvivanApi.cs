@@ -131,9 +131,9 @@ namespace ObviDor
                                         new KeyValuePair<string, JSONItem>("format", new JSONItem("from-to"))
                                     })),
                                 new KeyValuePair<string, JSONItem>("pageLimit", new JSONItem(String.Empty)),
-                                new KeyValuePair<string, JSONItem>("service", new JSONItem(serviceId.HasValue ? new[] { new JSONItem((double)serviceId.Value) } : new JSONItem[0])),
-                                new KeyValuePair<string, JSONItem>("customer", new JSONItem(customerId.HasValue ? new[] { new JSONItem((double)customerId.Value) } : new JSONItem[0])),
-                                new KeyValuePair<string, JSONItem>("project", new JSONItem(projectId.HasValue ? new[] { new JSONItem((double)projectId.Value) } : new JSONItem[0])),
+                                new KeyValuePair<string, JSONItem>("service", new JSONItem(serviceId.HasValue ? new[] { new JSONItem(serviceId.Value) } : new JSONItem[0])),
+                                new KeyValuePair<string, JSONItem>("customer", new JSONItem(customerId.HasValue ? new[] { new JSONItem(customerId.Value) } : new JSONItem[0])),
+                                new KeyValuePair<string, JSONItem>("project", new JSONItem(projectId.HasValue ? new[] { new JSONItem(projectId.Value) } : new JSONItem[0])),
                                 new KeyValuePair<string, JSONItem>(
                                     "activeRows",
                                     new JSONItem(new[]
@@ -204,12 +204,12 @@ namespace ObviDor
 
             Regex entryRegex = new Regex(@"<tr class=""content.*?"">\s*<td .*?><a .*?>(?<date>.*?)</a></td>\s*<td .*?><a .*?>(?<customer>.*?)</a></td>\s*<td .*?><a .*?>(?<project>.*?)</a></td>\s*<td .*?><a .*?>(?<service>.*?)</a></td>\s*<td .*?>(?<user>.*?)</td>\s*<td .*?>(?<note>.*?)</td>\s*<td .*?>(?<time>.*?)</td>\s*<td .*?>(?<duration>.*?)</td>", RegexOptions.IgnoreCase);
 
-            string response2 = ((string)responseJson["result"]["html"].Value).Replace("\n", String.Empty);
+            string html = ((string)responseJson["result"]["html"].Value).Replace("\n", String.Empty);
 
 
             Collection<TimeEntry> entries = new Collection<TimeEntry>();
 
-            foreach (TimeEntry entry in entryRegex.Matches(response2).Cast<Match>().Select(ParseTimeEntry))
+            foreach (TimeEntry entry in entryRegex.Matches(html).Cast<Match>().Select(ParseTimeEntry))
             {
                 entries.Add(entry);
             }
@@ -284,7 +284,7 @@ namespace ObviDor
                         {
                             new JSONItem(new[]
                             {
-                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem((double)listId.Value) : new JSONItem()),
+                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem(listId.Value) : new JSONItem()),
                                 new KeyValuePair<string, JSONItem>("name", new JSONItem(customerName))
                             })
                         })),
@@ -344,8 +344,8 @@ namespace ObviDor
                         {
                             new JSONItem(new[]
                             {
-                                new KeyValuePair<string, JSONItem>("customerId", new JSONItem((double)customerId)),
-                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem((double)listId.Value) : new JSONItem()),
+                                new KeyValuePair<string, JSONItem>("customerId", new JSONItem(customerId)),
+                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem(listId.Value) : new JSONItem()),
                                 new KeyValuePair<string, JSONItem>("name", new JSONItem(projectName))
                             })
                         })),
@@ -404,7 +404,7 @@ namespace ObviDor
                         {
                             new JSONItem(new[]
                             {
-                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem((double)listId.Value) : new JSONItem()),
+                                new KeyValuePair<string, JSONItem>("listId", listId.HasValue ? new JSONItem(listId.Value) : new JSONItem()),
                                 new KeyValuePair<string, JSONItem>("name", new JSONItem(serviceName))
                             })
                         })),
@@ -459,13 +459,11 @@ namespace ObviDor
                 return true;
             }
 
-            Dictionary<string, string> dict = new Dictionary<string, string>
+            Dictionary<string, string> formVariables = new Dictionary<string, string>
                 {
                     { "username", userName },
                     { "password", password }
                 };
-
-            Dictionary<string, string> formVariables = dict;
 
             try
             {
@@ -620,9 +618,9 @@ namespace ObviDor
                     var response = await httpClient.PostAsync("http://telvivan.com/ajaxquery/RPC", content);
                     response.EnsureSuccessStatusCode();
 
-                    var s = await response.Content.ReadAsStreamAsync();
+                    var responseStream = await response.Content.ReadAsStreamAsync();
 
-                    var result = JSONParser.ParseJSONStream(s, JSONParser.StreamEncoding.UTF8);
+                    var result = JSONParser.ParseJSONStream(responseStream, JSONParser.StreamEncoding.UTF8);
 
                     this.token = (string)result["meta"]["token"].Value;
 
@@ -652,7 +650,7 @@ namespace ObviDor
                             {
                                 new KeyValuePair<string, JSONItem>("id", new JSONItem(tableName)),
                                 new KeyValuePair<string, JSONItem>("listId", new JSONItem()),
-                                new KeyValuePair<string, JSONItem>("rowId", new JSONItem((double)objectId))
+                                new KeyValuePair<string, JSONItem>("rowId", new JSONItem(objectId))
                             })
                         })),
                     new KeyValuePair<string, JSONItem>(
