@@ -139,8 +139,7 @@ namespace JSON
                             //if we don't have any brackets opened, we got the whole object
                             if (tracker.Count == 0)
                             {
-                                var chunk = line.ToString();
-                                internalParts.Add(chunk);
+                                internalParts.Add(line.ToString());
 
                                 //start of the new chunk
                                 line = new StringBuilder();
@@ -192,8 +191,7 @@ namespace JSON
                 {
                     // The last chunk has no trailing comma, so it is flushed here; an empty body
                     // such as {} or [] adds no chunk.
-                    var chunk = line.ToString().Trim();
-                    internalParts.Add(chunk);
+                    internalParts.Add(line.ToString().Trim());
                 }
 
                 //fill the resulting structure
@@ -213,7 +211,7 @@ namespace JSON
 
                 return objectType == JSONObjectType.Array
                     ? new JSONItem(resultArray.ToArray())
-                    : new JSONItem(resultDictionary.Select(pair => new KeyValuePair<string, JSONItem>(pair.Key, pair.Value)).ToArray());
+                    : new JSONItem(resultDictionary.ToArray());
             }
 
             // A leading quote marks a string; anything else must be null, a bool or a number.
@@ -275,10 +273,10 @@ namespace JSON
         {
             const RegexOptions options = RegexOptions.Compiled;
             var unicodeMatches = Regex.Matches(stringValue, @"\\u[a-fA-F0-9]{4}", options);
-            var reg = new Regex("[a-fA-F0-9]{4}$", options);
-            foreach (Match unicodeMatch in unicodeMatches.Cast<Match>())
+            var hexRegex = new Regex("[a-fA-F0-9]{4}$", options);
+            foreach (Match unicodeMatch in unicodeMatches)
             {
-                var hex = reg.Match(unicodeMatch.Value).Value;
+                var hex = hexRegex.Match(unicodeMatch.Value).Value;
                 // Replace swaps every occurrence of the same sequence at once, so repeated matches
                 // of it just find nothing left to change.
                 stringValue = stringValue.Replace(unicodeMatch.Value, Convert.ToChar(int.Parse(hex, NumberStyles.HexNumber)).ToString(CultureInfo.InvariantCulture));
@@ -427,18 +425,18 @@ namespace JSON
         /// <exception cref="MalformedJSONException"></exception>
         public static JSONItem ParseJSONStream(Stream input, StreamEncoding encoding, long offset)
         {
-            Encoding en;
+            Encoding textEncoding;
             // Any value other than ANSI or UTF8 reads as UTF-32.
             switch (encoding)
             {
                 case StreamEncoding.ANSI:
-                    en = Encoding.Default;
+                    textEncoding = Encoding.Default;
                     break;
                 case StreamEncoding.UTF8:
-                    en = Encoding.UTF8;
+                    textEncoding = Encoding.UTF8;
                     break;
                 default:
-                    en = Encoding.UTF32;
+                    textEncoding = Encoding.UTF32;
                     break;
             }
 
@@ -452,7 +450,7 @@ namespace JSON
             try
             {
                 // Disposing the reader also closes the caller's stream.
-                using (var reader = new StreamReader(input, en))
+                using (var reader = new StreamReader(input, textEncoding))
                 {
                     return ParseJSONStreamInternal(reader);
                 }
@@ -710,7 +708,7 @@ namespace JSON
             if (!reader.EndOfStream && (char)reader.Peek() == ']')
             {
                 reader.GetChar();
-                return new JSONItem(items.AsEnumerable().ToArray());
+                return new JSONItem(items.ToArray());
             }
 
             //start the parsing. we know that we already have first char so intentially
@@ -726,7 +724,7 @@ namespace JSON
                     //if we are at the end of array - we're ready to return our items
                     if (c == ']')
                     {
-                        return new JSONItem(items.AsEnumerable().ToArray());
+                        return new JSONItem(items.ToArray());
                     }
                 }
                 else
@@ -778,7 +776,7 @@ namespace JSON
                     }
 
                     //if we somehow were able to parse everything - it means that we're done
-                    return new JSONItem(items.Select(pair => pair).ToArray());
+                    return new JSONItem(items.ToArray());
                 }
 
                 if (c == ',')
