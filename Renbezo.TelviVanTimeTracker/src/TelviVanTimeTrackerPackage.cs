@@ -15,7 +15,6 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Renbezo.TelviVanTimeTracker.ViewModels;
-using MessageBoxButtons = System.Windows.MessageBoxButton;
 using Window = System.Windows.Window;
 
 namespace Renbezo.TelviVanTimeTracker
@@ -77,7 +76,7 @@ namespace Renbezo.TelviVanTimeTracker
         {
             this.uiTimer = new Timer(this.UiTimerCallback);
             // A chart object is created and discarded at construction.
-            var unused = new AreaGraph();
+            new AreaGraph();
         }
 
         #endregion
@@ -175,7 +174,7 @@ namespace Renbezo.TelviVanTimeTracker
         {
             if (this.isTiming)
             {
-                var result = MessageBox.Show("Timing is in progress. Closing the IDE will cause the timing to stop. Do you want to upload this time segment before exiting?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
+                var result = MessageBox.Show("Timing is in progress. Closing the IDE will cause the timing to stop. Do you want to upload this time segment before exiting?", "Telvivan Time Tracker", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
                 {
                     // QueryClose is synchronous, so the upload is run through the joinable task
@@ -198,25 +197,25 @@ namespace Renbezo.TelviVanTimeTracker
         {
             var outputWindow = GetGlobalService(typeof(SVsOutputWindow)) as IVsOutputWindow;
             // Fixed pane GUID, so every call writes to the same TelviVan pane.
-            var generalPaneGuid = new Guid("{1CF6B28D-37AF-4C59-B83E-DDC58B13800E}");
+            var telviVanPaneGuid = new Guid("{1CF6B28D-37AF-4C59-B83E-DDC58B13800E}");
 
             // Ensure that we have our output window pane.
             Trace.Assert(outputWindow != null, "outputWindow != null");
-            IVsOutputWindowPane buildPane;
+            IVsOutputWindowPane telviVanPane;
             // The pane is created on first use and fetched again, because CreatePane does not
             // return it.
-            if (outputWindow.GetPane(ref generalPaneGuid, out buildPane) != VSConstants.S_OK)
+            if (outputWindow.GetPane(ref telviVanPaneGuid, out telviVanPane) != VSConstants.S_OK)
             {
-                var result = outputWindow.CreatePane(ref generalPaneGuid, "TelviVan", 1, 0);
+                var result = outputWindow.CreatePane(ref telviVanPaneGuid, "TelviVan", 1, 0);
                 if (result != VSConstants.S_OK)
                 {
                     Trace.WriteLine("Unable to create the output pane.");
                     return;
                 }
-                outputWindow.GetPane(ref generalPaneGuid, out buildPane);
+                outputWindow.GetPane(ref telviVanPaneGuid, out telviVanPane);
             }
 
-            buildPane.OutputString(message + "\n");
+            telviVanPane.OutputString(message + "\n");
         }
 
         private static string ExceptionToMessage(Exception exception)
@@ -259,13 +258,12 @@ namespace Renbezo.TelviVanTimeTracker
                 File.Delete(file);
             }
 
-            var result = new SessionInfo
+            return new SessionInfo
             {
                 Time = DateTime.FromBinary(long.Parse(timeValueText)),
                 ProjectName = project,
                 ServiceName = service
             };
-            return result;
         }
 
         #endregion
@@ -281,11 +279,11 @@ namespace Renbezo.TelviVanTimeTracker
             }
             if (this.isTiming)
             {
-                MessageBox.Show("Another timing session is in progress. You must finish the active seesion before you can resume a previous session.", "Telvivan", MessageBoxButtons.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("Another timing session is in progress. You must finish the active seesion before you can resume a previous session.", "Telvivan", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
 
-            var proceed = MessageBox.Show($"Unfinished session found. The session started at {sessionInfo.Time} (project: {sessionInfo.ProjectName}, service: {sessionInfo.ServiceName}). Do you wish to continue the session?", "Telvivan", MessageBoxButtons.YesNo, MessageBoxImage.Question);
+            var proceed = MessageBox.Show($"Unfinished session found. The session started at {sessionInfo.Time} (project: {sessionInfo.ProjectName}, service: {sessionInfo.ServiceName}). Do you wish to continue the session?", "Telvivan", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (proceed != MessageBoxResult.Yes)
             {
                 return;
@@ -383,7 +381,7 @@ namespace Renbezo.TelviVanTimeTracker
             catch (Exception exception)
             {
                 WriteToOutputPane(ExceptionToMessage(exception));
-                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
 
             // Only reached after an upload attempt; the earlier returns skip this reset, so
@@ -403,7 +401,7 @@ namespace Renbezo.TelviVanTimeTracker
             // Verify initialization.
             if (this.isLoading)
             {
-                MessageBox.Show("TelviVan API is loading. Stand by, please...", "TelviVan Time Tracker", MessageBoxButtons.OK, MessageBoxImage.Information);
+                MessageBox.Show("TelviVan API is loading. Stand by, please...", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -545,7 +543,7 @@ namespace Renbezo.TelviVanTimeTracker
             {
                 if (!silent)
                 {
-                    MessageBox.Show("Telvivan username is empty. You must specify your Telvivan login details in order to use this addin.\nYou can specify your login details in VS options.", "Telvivan credentials", MessageBoxButtons.OK, MessageBoxImage.Exclamation);
+                    MessageBox.Show("Telvivan username is empty. You must specify your Telvivan login details in order to use this addin.\nYou can specify your login details in VS options.", "Telvivan credentials", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
                 return false;
             }
@@ -553,7 +551,7 @@ namespace Renbezo.TelviVanTimeTracker
             {
                 if (!silent)
                 {
-                    MessageBox.Show("Telvivan password is empty. You must specify your Telvivan login details in order to use this addin.\nYou can specify your login details in VS options.", "Telvivan credentials", MessageBoxButtons.OK, MessageBoxImage.Exclamation);
+                    MessageBox.Show("Telvivan password is empty. You must specify your Telvivan login details in order to use this addin.\nYou can specify your login details in VS options.", "Telvivan credentials", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
                 return false;
             }
@@ -600,7 +598,7 @@ namespace Renbezo.TelviVanTimeTracker
             {
                 success = false;
                 WriteToOutputPane(ExceptionToMessage(exception));
-                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             finally
             {
@@ -619,8 +617,8 @@ namespace Renbezo.TelviVanTimeTracker
                 Directory.CreateDirectory(this.tempDirectory);
             }
 
-            var tempFile = this.CheckTemporaryFile();
-            if (tempFile == null)
+            var sessionInfo = this.CheckTemporaryFile();
+            if (sessionInfo == null)
             {
                 return;
             }
@@ -680,7 +678,7 @@ namespace Renbezo.TelviVanTimeTracker
                 if (!this.api.Services.Values.Contains(inValue) && !string.IsNullOrEmpty(inValue))
                 {
                     this.selectedService = inValue;
-                    var proceed = MessageBox.Show($"The service '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
+                    var proceed = MessageBox.Show($"The service '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (proceed != MessageBoxResult.Yes)
                     {
                         // Declined, so the unknown name is not used for timing.
@@ -710,7 +708,7 @@ namespace Renbezo.TelviVanTimeTracker
             if (this.isLoading)
             {
                 // While loading, the list shows a single placeholder entry instead of names.
-                Marshal.GetNativeVariantForObject(new List<string> { "Loading..." }.ToArray(), outValue);
+                Marshal.GetNativeVariantForObject(new[] { "Loading..." }, outValue);
                 return;
             }
 
@@ -752,7 +750,7 @@ namespace Renbezo.TelviVanTimeTracker
                 if (!this.api.Projects.Values.Contains(inValue) && !string.IsNullOrEmpty(inValue))
                 {
                     this.selectedProject = inValue;
-                    var proceed = MessageBox.Show($"The project '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButtons.YesNo, MessageBoxImage.Question);
+                    var proceed = MessageBox.Show($"The project '{inValue}' was not found in your Telvivan account. Do you wish to create it now?", "Telvivan Time Tracker", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (proceed != MessageBoxResult.Yes)
                     {
                         // Declined, so the unknown name is not used for timing.
@@ -766,7 +764,7 @@ namespace Renbezo.TelviVanTimeTracker
             }
             else
             {
-                Trace.Assert(false, "Invalid execution path in ProjectComvoSelectionCallback.");
+                Trace.Assert(false, "Invalid execution path in ProjectComboSelectionCallback.");
             }
         }
 
@@ -781,7 +779,7 @@ namespace Renbezo.TelviVanTimeTracker
 
             if (this.isLoading)
             {
-                Marshal.GetNativeVariantForObject(new List<string> { "Loading..." }.ToArray(), outValue);
+                Marshal.GetNativeVariantForObject(new[] { "Loading..." }, outValue);
                 return;
             }
 
@@ -816,7 +814,7 @@ namespace Renbezo.TelviVanTimeTracker
             catch (Exception exception)
             {
                 WriteToOutputPane(ExceptionToMessage(exception));
-                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
 
@@ -860,7 +858,7 @@ namespace Renbezo.TelviVanTimeTracker
             catch (Exception exception)
             {
                 WriteToOutputPane(ExceptionToMessage(exception));
-                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
 
@@ -885,7 +883,7 @@ namespace Renbezo.TelviVanTimeTracker
             catch (Exception exception)
             {
                 WriteToOutputPane(ExceptionToMessage(exception));
-                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                MessageBox.Show("An exception has occured in the TelviVan API. Details have been logged to the TelviVan output pane. If this problem persists, contact the extension manufacturer.", "TelviVan Time Tracker", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
 

@@ -24,7 +24,7 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
     public TimeRecordsBrowserViewModel()
     {
       SearchCommand      = new DelegateCommand(SearchAction);
-      BreakdownsCommand  = new DelegateCommand(BreakdowndsAction);
+      BreakdownsCommand  = new DelegateCommand(BreakdownsAction);
       ExportCommand      = new DelegateCommand(ExportAction);
       startingDate       = DateTime.Now.AddDays(-DateTime.Now.Day + 1);
       endDate            = DateTime.Now;
@@ -220,9 +220,9 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
       }
     }
 
-    async void BreakdowndsAction(object parameter)
+    async void BreakdownsAction(object parameter)
     {
-      var breakWindow = new BreakdownsWindow();
+      var breakdownsWindow = new BreakdownsWindow();
 
       using (new WaitCursor())
       {
@@ -230,13 +230,13 @@ namespace Renbezo.TelviVanTimeTracker.ViewModels
         // before a search.
         Collection<TimeEntry> allEntries = await apiInstance.GetTimeEntries(startingDate, endDate, CustomerId, ProjectId, ServiceId);
 
-        var breakdownViewModel = (BreakdownsViewModel)breakWindow.DataContext;
+        var breakdownViewModel = (BreakdownsViewModel)breakdownsWindow.DataContext;
         // The window's XAML must supply a BreakdownsViewModel as DataContext, or this cast throws.
         breakdownViewModel.Initialize(allEntries, $"{startingDate.ToString("MMMM dd, yyyy")} - {endDate.ToString("MMMM dd, yyyy")}");
       }
 
       // Shown after the using block so the wait cursor is restored before the modal dialog blocks.
-      breakWindow.ShowDialog();
+      breakdownsWindow.ShowDialog();
     }
 
     void ExportAction(object parameter)
